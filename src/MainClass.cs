@@ -27,8 +27,8 @@ namespace Unbuffer
 			devicename = args [0];
 			slavedevice = args [1];
 			// args2 drops only the device path, so the program name becomes argv[0] of the new
-			// program.
-			string[] args2 = new string[args.Length-1];
+			// program; its one extra entry stays null and ends the list, as execvp needs.
+			string[] args2 = new string[args.Length];
 			Array.Copy (args, 1, args2, 0, args.Length-1);
 			var t_ret = MUNIX.Syscall.setpgrp ();
 			if (t_ret == -1) {
