@@ -71,6 +71,9 @@ namespace Unbuffer
 			// ptsname is only asked once the slave is unlocked.
 			if (fd == -1 || grantpt (fd) == -1 || unlockpt (fd) == -1 || (slavedevice = ptsname (fd)) == null) {
 				Console.Error.WriteLine ("Unable to open pty.");
+				if (fd != -1) {
+					MUNIX.Syscall.close (fd);
+				}
 				return -1;
 			}
 			return fd;
@@ -110,7 +113,8 @@ namespace Unbuffer
 			// Retries with the ttysize layout when either winsize call failed.
 			if (!ret) {
 				ttysize tp = new ttysize ();	
-				if (ioctl (fd, TIOCGWINSZ, ref tp) == 0) {
+				ret = true;
+				if (ioctl (fd, TIOCGWINSZ, ref tp) != 0) {
 					ret = false;
 				}
 				if (y != 0 && y > 24) {
@@ -136,8 +140,8 @@ namespace Unbuffer
 		public static bool Test ()
 		{
 			string slavename = string.Empty;
+			int fd = -1, fdr = -1;
 			try {
-				int fd;
 				if ((fd = posix_openpt ((int)(MUNIX.OpenFlags.O_RDWR | MUNIX.OpenFlags.O_NOCTTY))) == -1) {
 					Console.Error.WriteLine ("Failed: posix_openpt.");
 					return false;
@@ -158,7 +162,7 @@ namespace Unbuffer
 					return false;
 				}
 				
-				int fdr = MUNIX.Syscall.open (slavename, MUNIX.OpenFlags.O_RDWR | MUNIX.OpenFlags.O_NOCTTY);
+				fdr = MUNIX.Syscall.open (slavename, MUNIX.OpenFlags.O_RDWR | MUNIX.OpenFlags.O_NOCTTY);
 				if(fdr < 0) {
 					Console.Error.WriteLine("Failed: Open slavefd.");
 					return false;
@@ -172,6 +176,13 @@ namespace Unbuffer
 			} catch (EntryPointNotFoundException epnfe) {
 				Console.Error.WriteLine ("Entrypoint not found:" + epnfe.Message);
 				return false;
+			} finally {
+				if (fdr >= 0) {
+					MUNIX.Syscall.close (fdr);
+				}
+				if (fd != -1) {
+					MUNIX.Syscall.close (fd);
+				}
 			}
 			return true;
 		}
