@@ -15,7 +15,7 @@ namespace Unbuffer
 			// kill the pgid.
 			string devicename = null;
 			int slavepty;
-			string slavedevice = null;
+			string cmd = null;
 			string usage = "Unbuffer slavedevice cmd [args]";
 
 			if (args.Length < 2) {
@@ -25,11 +25,11 @@ namespace Unbuffer
 			// args[0] is the device path and args[1] is the program to run, which execvp searches
 			// for on PATH.
 			devicename = args [0];
-			slavedevice = args [1];
-			// args2 drops only the device path, so the program name becomes argv[0] of the new
+			cmd = args [1];
+			// cmdargs drops only the device path, so the program name becomes argv[0] of the new
 			// program; its one extra entry stays null and ends the list, as execvp needs.
-			string[] args2 = new string[args.Length];
-			Array.Copy (args, 1, args2, 0, args.Length-1);
+			string[] cmdargs = new string[args.Length];
+			Array.Copy (args, 1, cmdargs, 0, args.Length-1);
 			var t_ret = MUNIX.Syscall.setpgrp ();
 			if (t_ret == -1) {
 				Console.WriteLine ("Unable to set pgid.");
@@ -55,7 +55,7 @@ namespace Unbuffer
 			}
 
 			// On success execvp does not return, because this process image is replaced.
-			var exe_ret = MUNIX.Syscall.execvp (slavedevice, args2);
+			var exe_ret = MUNIX.Syscall.execvp (cmd, cmdargs);
 
 			if (exe_ret == -1) {
 				MUNIX.Stdlib.perror ("Failed to execute program");
