@@ -30,8 +30,7 @@ namespace Unbuffer
 			// program; its one extra entry stays null and ends the list, as execvp needs.
 			string[] cmdargs = new string[args.Length];
 			Array.Copy (args, 1, cmdargs, 0, args.Length-1);
-			var t_ret = MUNIX.Syscall.setpgrp ();
-			if (t_ret == -1) {
+			if (MUNIX.Syscall.setpgrp () == -1) {
 				Console.WriteLine ("Unable to set pgid.");
 			}
 			slavepty = MUNIX.Syscall.open (devicename, MUNIX.OpenFlags.O_RDWR | MUNIX.OpenFlags.O_NOCTTY);
@@ -47,17 +46,14 @@ namespace Unbuffer
 			// it was.
 			for(int i = 0; i <= 1; i++)
 			{
-				var dup_ret = MUNIX.Syscall.dup2 (slavepty, i);
-				if (dup_ret == -1) {
+				if (MUNIX.Syscall.dup2 (slavepty, i) == -1) {
 					MUNIX.Stdlib.perror ("Failed to replace " + i);
 					return;
 				}
 			}
 
 			// On success execvp does not return, because this process image is replaced.
-			var exe_ret = MUNIX.Syscall.execvp (cmd, cmdargs);
-
-			if (exe_ret == -1) {
+			if (MUNIX.Syscall.execvp (cmd, cmdargs) == -1) {
 				MUNIX.Stdlib.perror ("Failed to execute program");
 				return;
 			}
