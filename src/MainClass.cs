@@ -38,7 +38,7 @@ namespace Unbuffer
 				Console.WriteLine ("Unable to open slave end.");
 				return;
 			}
-			if (!PseudoTerminal.ChangeTermSize (slavepty, 300, (ushort)100)) {
+			if (!PseudoTerminal.ChangeTermSize (slavepty, 300, 100)) {
 				return;
 			}
 			

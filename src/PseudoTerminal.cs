@@ -169,7 +169,7 @@ namespace Unbuffer
 				}
 				
 				// Uses the same size that Main applies, so this exercises the real path.
-				if (!ChangeTermSize(fdr, 300, (ushort)100)) {
+				if (!ChangeTermSize(fdr, 300, 100)) {
 					Console.Error.WriteLine("Failed: changing term size.");
 					return false;
 				}
